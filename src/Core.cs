@@ -5,7 +5,8 @@
  * release rules. Release checks an RSA signature over a signed XML envelope before it reads the
  * version, the block hashes and the per-file hashes and sizes. CheckName and Destination keep
  * every listed path under the game folder, while hashing, temp-file text writes, and version and
- * address parsing are small helpers both classes use.
+ * address parsing are small helpers both classes use. Check, Install and Play are the launcher's
+ * jobs that need no window.
  */
 using System;
 using System.Collections.Generic;
@@ -51,18 +52,9 @@ internal class UI
         // dispatcher.
         Btn(n).Click+=delegate{try{action();}catch(Exception e){Error(e);}};
     }
-    public static string Message(Exception ex)
-    {
-        // Task code wraps failures in AggregateException, so it is unwrapped first to give network
-        // failures and timeouts their readable text; any other exception shows its own message.
-        if(ex is AggregateException)ex=ex.GetBaseException();
-        if(ex is HttpRequestException)return "Cannot reach the update site. Check your connection and the HTTPS address.";
-        if(ex is TaskCanceledException)return "The update site took too long to respond.";
-        return ex.Message;
-    }
     protected void Error(Exception ex)
     {
-        MessageBox.Show(window,Message(ex),"Relay 07",MessageBoxButton.OK,MessageBoxImage.Warning);
+        Log(ex);MessageBox.Show(window,Core.Message(ex),"Relay 07",MessageBoxButton.OK,MessageBoxImage.Warning);
     }
     protected virtual void Loaded(){}
     /// <summary>
@@ -282,16 +274,84 @@ internal static class Core
     }
     public static string Destination(string root, string rel)
     {
-        // home always ends in one backslash, so a sibling folder such as C:\GamesOld cannot pass
+        // home always ends in one separator, so a sibling folder such as C:\GamesOld cannot pass
         // the prefix test for C:\Games. Example: root C:\Games with Engine/a.dll resolves to
-        // C:\Games\Engine\a.dll.
-        CheckName(rel);var home=Path.GetFullPath(root).TrimEnd('\\')+"\\";var full=Path.GetFullPath(Path.Combine(home,rel.Replace('/','\\')));
+        // C:\Games\Engine\a.dll. The separator is the system's, a backslash on Windows.
+        CheckName(rel);var sep=Path.DirectorySeparatorChar;var home=Path.GetFullPath(root).TrimEnd(sep)+sep;var full=Path.GetFullPath(Path.Combine(home,rel.Replace('/',sep)));
         if(!full.StartsWith(home,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Invalid install path.");return full;
+    }
+    public static string Message(Exception ex)
+    {
+        // Task code wraps failures in AggregateException, so it is unwrapped first to give network
+        // failures and timeouts their readable text; any other exception shows its own message.
+        // It lives in Core, which needs no window, so the text is tested under Mono.
+        if(ex is AggregateException)ex=ex.GetBaseException();
+        if(ex is HttpRequestException)return "Cannot reach the update site. Check your connection and the HTTPS address.";
+        if(ex is TaskCanceledException)return "The update site took too long to respond.";
+        return ex.Message;
     }
     public static void Browse(string dir)
     {
         // The folder is quoted so a path with spaces reaches the file browser as one argument.
         Process.Start(new ProcessStartInfo("explorer.exe","\"" + dir + "\""){UseShellExecute=true});
+    }
+    public static void Play(string folder)
+    {
+        // The game finds its content relative to its working directory, so it starts in its folder.
+        Process.Start(new ProcessStartInfo(Path.Combine(folder,Game)){WorkingDirectory=folder,UseShellExecute=false});
+    }
+    /// <summary>
+    /// The release source is the HTTPS folder of the update site, or the Website folder Site when
+    /// no address is given.
+    /// </summary>
+    public static string Source(string address){return address.Trim().Length==0?Site:Web(address);}
+    public static byte[] Get(string source,string name)
+    {
+        // Task failures surface wrapped in AggregateException, which Message unwraps.
+        if(!source.StartsWith("https://",StringComparison.Ordinal))return File.ReadAllBytes(Path.Combine(source,name));
+        using(var web=new HttpClient())return web.GetByteArrayAsync(source+name).Result;
+    }
+    public static Release Check(string source){return new Release(Encoding.UTF8.GetString(Get(source,"release.xml")));}
+    /// <summary>
+    /// The version of the release.xml that the last install saved into the game folder, or null when
+    /// nothing is installed there.
+    /// </summary>
+    public static Version Installed(string folder)
+    {
+        var text=Read(Path.Combine(folder,"release.xml"));return text.Length==0?null:new Release(text).Version;
+    }
+    public static void Install(Release release,string source,string folder,Action<string,double> report)
+    {
+        // The joined parts can be far larger than memory, so the archive is kept in a temp file in
+        // the game folder, which is deleted when it closes.
+        Directory.CreateDirectory(folder);
+        using(var zip=new FileStream(Path.Combine(folder,"relay07.download"),FileMode.Create,FileAccess.ReadWrite,FileShare.None,4096,FileOptions.DeleteOnClose))
+        {
+            for(int i=0;i<release.Parts.Count;i++)
+            {
+                report("Downloading part "+(i+1)+" of "+release.Parts.Count+"…",(double)i/release.Parts.Count);
+                var part=Get(source,release.Parts[i]);
+                if(Hash(part)!=release.Parts[i])throw new InvalidDataException("A downloaded part is damaged. Try the update again.");
+                zip.Write(part,0,part.Length);
+            }
+            report("Extracting…",1);zip.Position=0;
+            using(var archive=new ZipArchive(zip,ZipArchiveMode.Read,true))
+            foreach(var entry in archive.Entries)
+            {
+                // Folder entries carry no data; every file must be listed by the signed release.
+                if(entry.FullName.EndsWith("/"))continue;
+                if(!release.Files.ContainsKey(entry.FullName))throw new InvalidDataException("Release includes an unlisted file.");
+                var path=Destination(folder,entry.FullName);Directory.CreateDirectory(Path.GetDirectoryName(path));entry.ExtractToFile(path,true);
+            }
+        }
+        foreach(var file in release.Files)
+        {
+            var path=Destination(folder,file.Key);
+            if(!File.Exists(path)||new FileInfo(path).Length!=release.Lengths[file.Key]||HashFile(path)!=file.Value)throw new InvalidDataException("Installed file failed verification: "+file.Key);
+        }
+        // Saved last, so a failed install never reads as installed.
+        Write(Path.Combine(folder,"release.xml"),release.Raw);
+        report("Installed "+release.Title+" "+release.Version+".",1);
     }
 
     /// <summary>
