@@ -106,16 +106,15 @@ internal class UI
         app.Run(window);
     }
     protected static string AssemblyPath{get{return Assembly.GetExecutingAssembly().Location;}}
-    protected void Report(string message,double percent)
+    protected void Report(string message,double fraction)
     {
         // Can be called from background tasks because the update is queued on the window's
         // dispatcher, and calls made before Open are dropped.
         if(window==null)return;
         window.Dispatcher.InvokeAsync(delegate
         {
-            // percent is a fraction clamped to 0..1, so 1.3 fills the whole track and -0.2 empties
-            // it.
-            Txt("Status").Text=message;El("Progress").Width=Math.Max(0,Math.Min(1,percent))*El("Track").ActualWidth;
+            // fraction is clamped to 0..1, so 1.3 fills the whole track and -0.2 empties it.
+            Txt("Status").Text=message;El("Progress").Width=Math.Max(0,Math.Min(1,fraction))*El("Track").ActualWidth;
         });
     }
     protected static string BrowseForFolder(string initial)
